@@ -18,6 +18,7 @@ namespace BoothCamera
         private static volatile bool _rawSeen;
         private static CameraDeviceManager _manager;
         private static readonly object CamLock = new object();
+        private static readonly object CaptureLock = new object();
 
         private static string _dir;
         private static string _log;
@@ -221,8 +222,7 @@ namespace BoothCamera
         {
             ICameraDevice d = Camera();
             if (d == null) { Journal("déclenchement : aucun appareil"); _captureError = "Aucun appareil photo détecté : branchez-le en USB et allumez-le."; _lastCaptured = "?"; return; }
-            if (_capturing) return;
-            _capturing = true;
+            lock (CaptureLock) { if (_capturing) return; _capturing = true; }
             _lastCaptured = "-";
             _captureError = null;
             _rawSeen = false;
@@ -235,8 +235,10 @@ namespace BoothCamera
                     bool ok = Declencher(d, enVisee);
                     if (!ok && !_rawSeen && enVisee)
                     {
-                        if (!_refuse) NoterSansVisee(d);
+                        if (!_refuse && _lastCaptured == "-") NoterSansVisee(d);
                         Journal("aucune photo par la visée → second essai, visée arrêtée");
+                        _lastCaptured = "-";
+                        _captureError = null;
                         ok = Declencher(d, false);
                     }
                     if (!ok)
@@ -364,7 +366,6 @@ namespace BoothCamera
                 string path = Path.Combine(_dir, name);
                 d.IsBusy = true;
                 Retry(delegate () { d.TransferFile(e.Handle, path); }, 20);
-                try { d.ReleaseResurce(e.Handle); } catch { }
                 FileInfo fi = new FileInfo(path);
                 if (!fi.Exists || fi.Length < 1000) throw new IOException("fichier vide après transfert");
                 lock (Files)
@@ -384,6 +385,7 @@ namespace BoothCamera
             }
             finally
             {
+                try { d.ReleaseResurce(e.Handle); } catch { }
                 try { d.IsBusy = false; } catch { }
                 _transferring = false;
             }
@@ -488,6 +490,15 @@ namespace BoothCamera
                     string[] lignes = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
                     string[] parts = lignes[0].Split(' ');
                     if (parts.Length < 2) return;
+                    // seule l'application de la borne pilote l'appareil : ni une page d'un autre site, ni un nom rebranché sur 127.0.0.1
+                    for (int n = 1; n < lignes.Length; n++)
+                    {
+                        int p = lignes[n].IndexOf(':');
+                        string nom = p > 0 ? lignes[n].Substring(0, p).Trim() : "", val = p > 0 ? lignes[n].Substring(p + 1).Trim() : "";
+                        if ((nom.Equals("Host", StringComparison.OrdinalIgnoreCase) && val.Split(':')[0] != "127.0.0.1" && !val.Split(':')[0].Equals("localhost", StringComparison.OrdinalIgnoreCase))
+                            || (nom.Equals("Sec-Fetch-Site", StringComparison.OrdinalIgnoreCase) && val != "none" && val != "same-origin"))
+                        { Text(s, "?", 404); return; }
+                    }
                     string target = parts[1];
                     string path = target;
                     string query = "";
@@ -512,7 +523,7 @@ namespace BoothCamera
         {
             string head = "HTTP/1.1 " + code + (code == 200 ? " OK" : code == 404 ? " Not Found" : " Service Unavailable")
                         + "\r\nContent-Type: " + type + "\r\nContent-Length: " + body.Length
-                        + "\r\nCache-Control: no-store\r\nAccess-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
+                        + "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
             byte[] h = Encoding.ASCII.GetBytes(head);
             s.Write(h, 0, h.Length);
             s.Write(body, 0, body.Length);
@@ -520,7 +531,7 @@ namespace BoothCamera
         }
 
         private static void Text(Stream s, string t, int code = 200) { Send(s, code, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(t ?? "")); }
-        private static string Json(string v) { return "\"" + (v ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
+        private static string Json(string v) { return "\"" + (v ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\""; }
 
         private static void Route(Stream s, string path, Dictionary<string, string> qs)
         {

@@ -17,7 +17,7 @@ namespace BoothCamera.Tests
     internal sealed class Borne : IDisposable
     {
         public static readonly string[] Images = ImagesDuDepot();
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        public static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         public readonly string Dossier = Directory.CreateTempSubdirectory("booth-").FullName;
         public readonly int Port;
         public readonly Process Programme;
@@ -49,9 +49,11 @@ namespace BoothCamera.Tests
             Directory.Move(tmp, Path.Combine(Dossier, "D750"));
         }
 
-        public (int Code, string Type, byte[] Corps) Get(string chemin)
+        public (int Code, string Type, byte[] Corps) Get(string chemin, string entete = null, string valeur = null)
         {
-            using (HttpResponseMessage r = Http.GetAsync("http://127.0.0.1:" + Port + chemin).Result)
+            HttpRequestMessage m = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + Port + chemin);
+            if (entete != null) m.Headers.TryAddWithoutValidation(entete, valeur);
+            using (HttpResponseMessage r = Http.SendAsync(m).Result)
                 return ((int)r.StatusCode, r.Content.Headers.ContentType?.MediaType, r.Content.ReadAsByteArrayAsync().Result);
         }
 

@@ -25,6 +25,12 @@ namespace BoothCamera.Tests
                 Assert.Equal(200, b.Get("/session.json").Code);
                 Assert.Contains("à l'écoute sur 127.0.0.1:" + b.Port, b.Journal);
                 Assert.Equal((404, "?"), (b.Get("/autre").Code, b.Texte("/autre")));
+                // une page web d'un autre site ne lit ni ne déclenche rien, un nom renvoyé sur 127.0.0.1 non plus
+                Assert.False(Borne.Http.GetAsync("http://127.0.0.1:" + b.Port + "/status.json").Result.Headers.Contains("Access-Control-Allow-Origin"));
+                Assert.Equal(404, b.Get("/?CMD=Capture", "Sec-Fetch-Site", "cross-site").Code);
+                Assert.Equal(404, b.Get("/status.json", "Host", "exemple.test:" + b.Port).Code);
+                Assert.Equal(200, b.Get("/status.json", "Host", "localhost:" + b.Port).Code);
+                Assert.Equal(JsonValueKind.Null, b.Status().GetProperty("erreur_photo").ValueKind);
                 b.Brancher();
             }
         }
@@ -66,8 +72,8 @@ namespace BoothCamera.Tests
             using (Borne b = new Borne())
             {
                 b.Get("/?CMD=AutoFocus");
-                Borne.Attendre(() => b.Visee);
                 Borne.Attendre(() => b.Journal.Contains("mise au point (pendant le décompte)"));
+                Assert.Matches("(?s)visée démarrée.*mise au point \\(pendant le décompte\\)", b.Journal);
             }
         }
 
@@ -109,6 +115,16 @@ namespace BoothCamera.Tests
                 Borne.Attendre(() => b.Derniere.StartsWith("BOOTH_"));
                 Assert.Contains("déclenchement (visée arrêtée)", b.Journal);
                 Assert.DoesNotContain("pendant la visée", b.Journal);
+            }
+            // une photo livrée par la visée mais mal transférée est reprise visée arrêtée, sans noter le modèle
+            using (Borne b = new Borne())
+            {
+                File.WriteAllBytes(Path.Combine(b.Dossier, "D750", Path.GetFileName(Borne.Images[0])), new byte[100]);
+                b.Get("/?CMD=Capture");
+                Borne.Attendre(() => !b.Status().GetProperty("capturing").GetBoolean(), 40);
+                Assert.Equal(File.ReadAllBytes(Borne.Images[1]), File.ReadAllBytes(Path.Combine(b.Dossier, b.Derniere)));
+                Assert.False(File.Exists(Path.Combine(b.Dossier, "visee-sans-photo.txt")));
+                Assert.Equal(JsonValueKind.Null, b.Status().GetProperty("erreur_photo").ValueKind);
             }
         }
 
