@@ -144,7 +144,7 @@ namespace BoothCamera
 
         private static void StartCamera()
         {
-            _manager = new CameraDeviceManager((string)null);
+            _manager = new CameraDeviceManager(null);
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             _manager.UseExperimentalDrivers = File.Exists(Path.Combine(baseDir, "EDSDK.dll"));
             _manager.DetectWebcams = false;
