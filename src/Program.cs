@@ -306,7 +306,7 @@ namespace BoothCamera
             _refuse = false;
             lock (CamLock)
             {
-                // couper la visée et prendre la main
+                // visée en marche pour une photo pendant la visée, coupée sinon ; puis prendre la main
                 if (enVisee)
                 {
                     if (!_lvRunning) { try { StartLiveViewCore(); } catch (Exception e) { Journal("visée avant déclenchement : " + e.Message); } Thread.Sleep(900); }
