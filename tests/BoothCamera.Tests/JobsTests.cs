@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BoothCamera.Tests
 {
-    // Un test par travail de ../shared/jobs.md, par HTTP sur le programme lancé, puis les cas d'erreur.
+    // Un test par travail du programme, par HTTP sur le programme lancé, puis les cas d'erreur.
     public class JobsTests
     {
         [Fact]
